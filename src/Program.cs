@@ -29,7 +29,7 @@ namespace PA_Health_Hack
 
             Console.WriteLine("Type new player health (The trail will only show up to three health and will show 3 health at first if you set it to less than 3):");
             string healthText = Console.ReadLine();
-            while (!float.TryParse(healthText, out _) || float.Parse(healthText) <= 0 || float.Parse(healthText) > int.MaxValue)
+            while (!float.TryParse(healthText, out _) || float.IsNaN(float.Parse(healthText)) || float.Parse(healthText) <= 0 || float.Parse(healthText) > int.MaxValue)
             {
                 if (float.TryParse(healthText, out _) && float.Parse(healthText) > int.MaxValue)
                 {

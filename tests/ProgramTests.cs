@@ -83,8 +83,9 @@ public class ProgramTests
     public void AsksAgainForABadHealthAndFloorsAGoodOne()
     {
         var (dir, dll) = LayOut(DefaultPlace);
-        string output = Run(dir, "abc\n0\n3000000000\n2.7\n");
+        string output = Run(dir, "abc\nNaN\n0\n3000000000\n2.7\n");
         Assert.Contains("\nPlease enter an actual positive number:\nPlease enter an actual positive number:\n" +
+                        "Please enter an actual positive number:\n" +
                         "Number is too big. Please enter a smaller number:\nLoading...\n", output);
         Assert.Equal(2, Health(dll));
 
