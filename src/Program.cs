@@ -46,7 +46,7 @@ namespace PA_Health_Hack
             // Rounds down and clamps to between 1 and int.MaxValue. For example, 2.7 becomes 2 and
             // 0.5 becomes 1. Min is still needed because float rounding lets 2147483647 parse as
             // 2147483648.
-            int health = (int)Math.Max(1.0, Math.Min(Math.Floor((double)float.Parse(healthText)), int.MaxValue));
+            int health = (int)Math.Max(1.0, Math.Min(Math.Floor(float.Parse(healthText)), int.MaxValue));
 
             Patcher patcher = new Patcher(gameDir, true);
 
