@@ -16,15 +16,15 @@ namespace PA_Health_Hack
             Console.WriteLine("If there you find a bug, or have a suggestion, contact me on discord at Modder#0000");
             Console.WriteLine("");
 
-            string gameDir = File.Exists(@"C://Program Files (x86)/Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll") ? "C://Program Files (x86)/Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll" : @"D://Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll";
-            while (!File.Exists(gameDir))
+            string assemblyPath = File.Exists(@"C://Program Files (x86)/Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll") ? "C://Program Files (x86)/Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll" : @"D://Steam/steamapps/common/Project Arrhythmia/Project Arrhythmia_Data/Managed/Assembly-CSharp.dll";
+            while (!File.Exists(assemblyPath))
             {
                 Console.WriteLine("Couldn't find the file path for the game directory");
                 Console.WriteLine(@"Please type in the game directory's path. Example: C:\Program Files (x86)\Steam\steamapps\common\Project Arrhythmia");
 
-                gameDir = Console.ReadLine();
+                assemblyPath = Console.ReadLine();
                 // The user types the install folder, and the library's path inside it is appended.
-                gameDir += @"\Project Arrhythmia_Data\Managed\Assembly-CSharp.dll";
+                assemblyPath += @"\Project Arrhythmia_Data\Managed\Assembly-CSharp.dll";
             }
 
             Console.WriteLine("Type new player health (The trail will only show up to three health and will show 3 health at first if you set it to less than 3):");
@@ -48,7 +48,7 @@ namespace PA_Health_Hack
             // 2147483648.
             int health = (int)Math.Max(1.0, Math.Min(Math.Floor(float.Parse(healthText)), int.MaxValue));
 
-            Patcher patcher = new Patcher(gameDir, true);
+            Patcher patcher = new Patcher(assemblyPath, true);
 
             List<int> indicesList = new List<int>();
 
